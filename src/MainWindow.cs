@@ -92,6 +92,8 @@ public sealed class PlaylistData
     public List<string> Tracks { get; init; } = [];  // kanonische Dateipfade
 }
 
+public enum Decision { Conflict, MediaMonkeyToTraktor, TraktorToMediaMonkey, Ignore }
+
 public sealed class SyncItem : System.ComponentModel.INotifyPropertyChanged
 {
     private Decision _decision;

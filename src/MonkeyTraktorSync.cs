@@ -48,7 +48,7 @@ public sealed class MediaMonkeyRepository
         Tracks=ReadTracks(c,progress);
         Playlists=ReadPlaylists(c,resolveAutoContent:true,progress);
         progress?.Report(new RepositoryLoadProgress("Playlist-Zuordnungen berechnen",0,0));
-        ApplyPlaylistCounts();
+        ApplyPlaylistCounts(Tracks,Playlists);
         progress?.Report(new RepositoryLoadProgress("MediaMonkey vollständig",1,1));
     }
     private static Dictionary<string,string> ReadColumns(SqliteConnection connection,string table)
@@ -93,16 +93,17 @@ public sealed class MediaMonkeyRepository
         }
         return result;
     }
-    private void ApplyPlaylistCounts()
+    // TraktorRepository sets its tracks' playlist names through the same method.
+    internal static void ApplyPlaylistCounts(Dictionary<string,TrackData> tracks,Dictionary<string,PlaylistData> playlists)
     {
         var counts=new Dictionary<string,List<string>>(StringComparer.OrdinalIgnoreCase);
-        foreach(var p in Playlists.Values)
+        foreach(var p in playlists.Values)
             foreach(var path in p.Tracks.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 if(!counts.TryGetValue(path,out var names)){names=new List<string>();counts[path]=names;}
                 names.Add(p.FullName);
             }
-        foreach(var (id,t) in Tracks)
+        foreach(var (id,t) in tracks)
         {
             // Tracks in no playlist get an empty list. A playlist path counts only if it equals
             // the track key, ignoring case.
@@ -184,7 +185,7 @@ public sealed class MediaMonkeyRepository
         }
         tx.Commit();return changed;
     }
-    public (int Playlists,int MissingTracks) WritePlaylists(IEnumerable<PlaylistData> desired)
+    public (int Written,int Skipped) WritePlaylists(IEnumerable<PlaylistData> desired)
     {
         using var c=Open();using var tx=c.BeginTransaction();
         // Reading without auto content refreshes the auto-playlist keys from the current database
