@@ -88,11 +88,16 @@ public sealed class MediaMonkeyRepository
             // SongLength is divided by 1000, e.g. 245000 gives 245.0 seconds.
             var duration=_columns.ContainsKey("SongLength")&&r["SongLength"]is not DBNull&&double.TryParse(r["SongLength"].ToString(),out var l)?l/1000.0:0.0;
             var bitrate=_columns.ContainsKey("Bitrate")&&r["Bitrate"]is not DBNull&&double.TryParse(r["Bitrate"].ToString(),out var br)?NormalizeBitrate(br):0;
-            DateTime? modified=null;long size=0;try{if(File.Exists(resolved)){var fi=new FileInfo(resolved);modified=fi.LastWriteTime;size=fi.Length;}}catch{}
+            var(size,modified)=ReadFileInfo(resolved);
             result.TryAdd(key,new TrackData{Path=key,DisplayPath=display,ResolvedPath=resolved,SourceId=r["ID"].ToString()!,DurationSeconds=duration,BitrateKbps=bitrate,FileSizeBytes=size,FileModified=modified,Values=selectedValues});
         }
         return result;
     }
+    /// <summary>
+    /// Size and last write time of a track's file, as both repositories show them; a missing or unreadable
+    /// file gives 0 and null. TraktorRepository uses it too.
+    /// </summary>
+    internal static (long Size,DateTime? Modified) ReadFileInfo(string path){try{if(File.Exists(path)){var fi=new FileInfo(path);return(fi.Length,fi.LastWriteTime);}}catch{}return(0,null);}
     // TraktorRepository sets its tracks' playlist names through the same method.
     internal static void ApplyPlaylistCounts(Dictionary<string,TrackData> tracks,Dictionary<string,PlaylistData> playlists)
     {

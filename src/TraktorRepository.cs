@@ -71,7 +71,7 @@ public sealed class TraktorRepository
             // PLAYTIME_FLOAT is more precise than PLAYTIME; BITRATE is in bit/s.
             var duration=Number(Attribute(info,"PLAYTIME_FLOAT"))??Number(Attribute(info,"PLAYTIME"))??0;
             var bitrate=(int)Math.Round((Number(Attribute(info,"BITRATE"))??0)/1000);
-            DateTime? modified=null;long size=0;try{if(File.Exists(resolved)){var fi=new FileInfo(resolved);modified=fi.LastWriteTime;size=fi.Length;}}catch{}
+            var(size,modified)=MediaMonkeyRepository.ReadFileInfo(resolved);
             keys.TryAdd(sourceId,key);
             result.TryAdd(key,new TrackData{Path=key,DisplayPath=display,ResolvedPath=resolved,SourceId=sourceId,DurationSeconds=duration,BitrateKbps=bitrate,FileSizeBytes=size,FileModified=modified,Values=values,SmartValues=smart});
         }
