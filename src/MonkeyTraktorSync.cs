@@ -169,7 +169,7 @@ public sealed class MediaMonkeyRepository
     public int UpdateMetadata(Dictionary<string,Dictionary<string,string>> changes)
     {
         // Die beschreibbaren Spalten der Songs-Tabelle bleiben als erweiterbare Allowlist.
-        var candidates=new Dictionary<string,string[]>(StringComparer.OrdinalIgnoreCase){["title"]=["SongTitle"],["artist"]=["Artist"],["album"]=["Album"],["genre"]=["Genre"],["comment"]=["Comment"],["bpm"]=["BPM"],["key"]=["InitialKey"],["rating"]=["Rating"]};
+        var candidates=new Dictionary<string,string[]>(StringComparer.OrdinalIgnoreCase){["title"]=["SongTitle","Title"],["artist"]=["Artist"],["album"]=["Album"],["genre"]=["Genre"],["comment"]=["Comment","Comments"],["bpm"]=["BPM"],["key"]=["InitialKey"],["rating"]=["Rating"]};
         // Returns before the database is opened when there is nothing to change.
         if(changes.Count==0)return 0;
         using var c=Open();

@@ -57,6 +57,10 @@ public class SyncTests
         var changed = mm.UpdateMetadata(new() { [lib.Key("a.mp3")] = new() { ["title"] = "Neu", ["rating"] = "80", ["key"] = "8A" }, [lib.Key("b.mp3")] = new() { ["key"] = "9A" } });
         Assert.Equal(1, changed);
         Assert.Equal("Neu|80", lib.Sql("SELECT SongTitle || '|' || Rating FROM Songs WHERE ID = $0", 1));
+        // Where the title column is named Title, as load reads it, the write finds it too.
+        lib.Sql("ALTER TABLE Songs RENAME COLUMN SongTitle TO Title");
+        Assert.Equal(1, lib.LoadMm().UpdateMetadata(new() { [lib.Key("a.mp3")] = new() { ["title"] = "Alt" } }));
+        Assert.Equal("Alt", lib.Sql("SELECT Title FROM Songs WHERE ID = $0", 1));
     }
 
     [Fact]
