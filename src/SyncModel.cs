@@ -1,10 +1,5 @@
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MonkeyTraktorSync;
 
