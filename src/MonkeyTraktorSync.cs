@@ -147,7 +147,7 @@ public sealed class MediaMonkeyRepository
                 try{if(tracks.TryGetValue(r.GetInt64(0),out var list))list.Add(PathIdentity.CanonicalMediaMonkey(r.GetString(1),MusicRoot));}catch{}}
         }
         var result=new Dictionary<string,PlaylistData>(StringComparer.OrdinalIgnoreCase);
-        foreach(var(id,p)in raw){var full=Path(id,null,ref raw);if(full.Length==0)continue;
+        foreach(var(id,p)in raw){var full=FullName(id,null,raw);if(full.Length==0)continue;
             if(p.Auto){
                 // Auto keys are recorded even when content is not resolved, because Ensure relies
                 // on them.
@@ -258,7 +258,7 @@ public sealed class MediaMonkeyRepository
     /// this chain, returns "", so a cycle cannot recurse forever and the caller skips any playlist
     /// whose own id yields "".
     /// </summary>
-    private static string Path(long id,HashSet<long>? seen,ref Dictionary<long,(string Name,long Parent,bool Auto)> raw){seen??=[];if(!raw.TryGetValue(id,out var p)||!seen.Add(id))return"";string parent=p.Parent>0?Path(p.Parent,seen,ref raw):"";return parent.Length==0?p.Name:parent+"/"+p.Name;}
+    private static string FullName(long id,HashSet<long>? seen,Dictionary<long,(string Name,long Parent,bool Auto)> raw){seen??=[];if(!raw.TryGetValue(id,out var p)||!seen.Add(id))return"";string parent=p.Parent>0?FullName(p.Parent,seen,raw):"";return parent.Length==0?p.Name:parent+"/"+p.Name;}
 }
 public static class SyncFields
 {
