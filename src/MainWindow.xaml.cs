@@ -94,11 +94,8 @@ namespace MonkeyTraktorSync {
    try{
     BeginBusy("Ladevorgang starten");
     SaveSettings();
-    var musicRoot=MusicRoot.Text;
-    var mmPath=MmPath.Text;
-    var nmlPath=NmlPath.Text;
-    _mm=await LoadMediaMonkeyAsync(mmPath,musicRoot);
-    _traktor=await LoadTraktorAsync(nmlPath,musicRoot);
+    _mm=await LoadMediaMonkeyAsync(MmPath.Text,MusicRoot.Text);
+    _traktor=await LoadTraktorAsync(NmlPath.Text,MusicRoot.Text);
     UpdateLoading("Vergleich",new RepositoryLoadProgress("Playlist-Unterschiede berechnen",0,0));
     // The list is cleared only after both loads succeed, so a failed load keeps the previous
     // differences visible.
